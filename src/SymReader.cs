@@ -446,7 +446,7 @@ namespace ElveRo.PG5.Build
 			// before any new line is scanned.
 			if (m_listExtns != null && m_listExtns.Count > 0)
 			{
-				Type = ItemType.SYMBOL;
+				Type = ItemType.EXTN;
 				Item = m_listExtns[0];
 				m_listExtns.RemoveAt(0);
 				return true;
@@ -1519,7 +1519,7 @@ namespace ElveRo.PG5.Build
 			}
 			#endregion
 			//
-			return (m_token == ScannerToken.EOL);
+			return (m_token == ScannerToken.EOL && m_errorID == BuildError.NONE);
 		}
 		#endregion
 
@@ -2252,11 +2252,10 @@ namespace ElveRo.PG5.Build
 				m_scanner.GetTokenString(ref tokenString);
 				m_token = m_scanner.NextToken();
 				#region check symbol name
-				// For names without '.', the buffer restarts from the group prefix. A name
-				// starting with '.' is appended to what is already in m_sb.
+				// Names without '.' get the group prefix. A name starting with '.' is absolute.
+				m_sb.Length = 0;
 				if(tokenString[0] != '.')
 				{
-					m_sb.Length = 0;
 					m_sb.Append(m_sbGroupName);
 				}
 				m_sb.Append(tokenString);
