@@ -765,12 +765,12 @@ namespace ElveRo.PG5.Build
 					m_sb1.Length = 0;
 					m_sb1.Append('\'');
 					// CHAR takes four bytes, most significant first. For example, 0x41424344 gives
-					// 'ABCD'. A byte below a space or above 127 is written inside "<>".
+					// 'ABCD'. A byte below a space or above 127 is written as its number inside "<>".
 					for (int i = 0; i < 4; i++)
 					{
 						char c = (char)unchecked((byte)(Value >> 24));
 						if (c < ' ' || c > 127)
-							m_sb1.AppendFormat("<{0}>", c);
+							m_sb1.AppendFormat("<{0}>", (int)c);
 						else
 							m_sb1.Append(c);
 						Value <<= 8;
@@ -894,6 +894,7 @@ namespace ElveRo.PG5.Build
 							if (m_token == ScannerToken.IDENT)
 							{
 								#region Group
+								m_sb.Length = 0;
 								m_scanner.AppendTokenString(ref m_sb);
 
 								// group name must conform to same symbol rules as any other symbol
@@ -1504,6 +1505,8 @@ namespace ElveRo.PG5.Build
 					}
 				}
 			}
+			if (m_errorID != BuildError.NONE)
+				sym.Flags |= SymDeclFlag.ERROR;
 			// DOC symbols also take the pending attributes. Their expression may include a
 			// "[size]" part.
 			assignAttributes(ref sym);
@@ -1711,7 +1714,7 @@ namespace ElveRo.PG5.Build
 				sym.Flags |= SymDeclFlag.HASFTINIT;
 			#endregion
 			//
-			if (c == ';')
+			if (c == ';' && i < m_scanner.sLine.Length)
 			{
 				m_sb.Length = 0;
 				// The stored comment keeps its leading ';'. i is advanced past it so the suffix

@@ -83,6 +83,11 @@ namespace ElveRo.PG5.Build.Tests
 			Assert.Equal(SymDeclFlag.PEQU, items[0].Sym.Flags);
 			Assert.Equal(SymDeclFlag.PEQU, items[1].Sym.Flags);
 			Assert.Equal(SymDeclFlag.EQU, items[2].Sym.Flags);
+
+			// The same reader on a second file: PUBL inside a group in $HIDE
+			File.WriteAllText(sFile, "$HIDE\n$GROUP G\nPUBL Y\n$ENDGROUP\n$ENDHIDE\n$GROUP G\nY EQU F 1\n$ENDGROUP\n");
+			Assert.True(reader.Open(sFile));
+			Assert.Equal(SymDeclFlag.PEQU, readAll(reader).Find(r => r.Type == ItemType.SYMBOL).Sym.Flags);
 		}
 
 		[Fact]
@@ -195,7 +200,8 @@ namespace ElveRo.PG5.Build.Tests
 				"Kc EQU 14 ;{K}\n" +
 				"Step EQU ST 3 ;{I}\n" +
 				"Q EQU 'A;B' ; quoted\n" +
-				"Arr EQU x[3] := 1\n");
+				"Arr EQU x[3] := 1\n" +
+				"U EQU 'A;\n");
 
 			Assert.All(items, r => Assert.True(r.bOk));
 			SymReader.SymDecl a = items[0].Sym;
@@ -213,6 +219,8 @@ namespace ElveRo.PG5.Build.Tests
 			Assert.Equal(DataType.IST, items[12].Sym.Type);
 			Assert.Equal("'A;B'", items[13].Sym.sExpression);
 			Assert.Equal(SymDeclFlag.EQU | SymDeclFlag.ARRAY | SymDeclFlag.HASFTINIT, items[14].Sym.Flags);
+			Assert.Equal("'A;", items[15].Sym.sExpression);
+			Assert.Null(items[15].Sym.sComment);
 		}
 
 		[Fact]
@@ -296,7 +304,8 @@ namespace ElveRo.PG5.Build.Tests
 
 			Assert.Equal(new[] { BuildError.INVALIDDATATYPE, BuildError.EXPECTEDDATATYPE, BuildError.INVALIDDATATYPE, BuildError.SYNTAX },
 				items.ConvertAll(r => r.ErrorID));
-			Assert.True((items[2].Sym.Flags & SymDeclFlag.ERROR) != 0);
+			Assert.All(items, r => Assert.False(r.bOk));
+			Assert.True((items[0].Sym.Flags & items[1].Sym.Flags & items[2].Sym.Flags & SymDeclFlag.ERROR) != 0);
 		}
 		#endregion
 
@@ -555,6 +564,7 @@ namespace ElveRo.PG5.Build.Tests
 		{
 			Assert.Equal("101Q", SymReader.FormatValue(5, DataUnits.BIN));
 			Assert.Equal("'ABCD'", SymReader.FormatValue(0x41424344, DataUnits.CHAR));
+			Assert.Equal("'A<13><200>B'", SymReader.FormatValue(0x410DC842, DataUnits.CHAR));
 			Assert.Equal("1", SymReader.FormatValue(0x80000041, DataUnits.FFP));
 			Assert.Equal("-0.75", SymReader.FormatValue(0xC00000C0, DataUnits.FFP));
 			Assert.Equal("0", SymReader.FormatValue(0, DataUnits.FFP));
