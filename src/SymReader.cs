@@ -733,8 +733,8 @@ namespace ElveRo.PG5.Build
 		{
 			if (Units == DataUnits.BIN || Units == DataUnits.CHAR || Units == DataUnits.IEEE)
 			{
-				if (m_sb1 == null)
-					m_sb1 = new StringBuilder();
+				if (m_sbFormat == null)
+					m_sbFormat = new StringBuilder();
 			}
 			string s = null;
 			#region switch on Units type
@@ -742,7 +742,7 @@ namespace ElveRo.PG5.Build
 			{
 				case DataUnits.BIN:
 					#region BIN
-					m_sb1.Length = 0;
+					m_sbFormat.Length = 0;
 					bool bFirstBit = true;
 					// BIN drops leading zeros and adds 'Q'. For example, 5 gives "101Q". A value
 					// of 0 gives only "Q".
@@ -751,32 +751,32 @@ namespace ElveRo.PG5.Build
 						if ((Value & mask) != 0)
 						{
 							bFirstBit = false;
-							m_sb1.Append('1');
+							m_sbFormat.Append('1');
 						}
 						else if (!bFirstBit)
-							m_sb1.Append('0');
+							m_sbFormat.Append('0');
 					}
-					m_sb1.Append('Q');
-					s = m_sb1.ToString();
+					m_sbFormat.Append('Q');
+					s = m_sbFormat.ToString();
 					#endregion
 					break;
 				case DataUnits.CHAR:
 					#region CHAR
-					m_sb1.Length = 0;
-					m_sb1.Append('\'');
+					m_sbFormat.Length = 0;
+					m_sbFormat.Append('\'');
 					// CHAR takes four bytes, most significant first. For example, 0x41424344 gives
 					// 'ABCD'. A byte below a space or above 127 is written as its number inside "<>".
 					for (int i = 0; i < 4; i++)
 					{
 						char c = (char)unchecked((byte)(Value >> 24));
 						if (c < ' ' || c > 127)
-							m_sb1.AppendFormat("<{0}>", (int)c);
+							m_sbFormat.AppendFormat("<{0}>", (int)c);
 						else
-							m_sb1.Append(c);
+							m_sbFormat.Append(c);
 						Value <<= 8;
 					}
-					m_sb1.Append('\'');
-					s = m_sb1.ToString();
+					m_sbFormat.Append('\'');
+					s = m_sbFormat.ToString();
 					#endregion
 					break;
 				case DataUnits.FFP:
@@ -807,9 +807,9 @@ namespace ElveRo.PG5.Build
 					#region IEEE
 					// IEEE reads the 32 bits of the value as a float with the same bit pattern.
 					byte[] bytes = BitConverter.GetBytes(Value);
-					float value = BitConverter.ToSingle(bytes, 0);
-					Sasm52.PcdIEEEFloatToA(value, m_sb1);
-					s = m_sb1.ToString();
+					float fValue = BitConverter.ToSingle(bytes, 0);
+					Sasm52.PcdIEEEFloatToA(fValue, m_sbFormat);
+					s = m_sbFormat.ToString();
 					#endregion
 					break;
 				default:
@@ -977,7 +977,7 @@ namespace ElveRo.PG5.Build
 			bool bSpecialOp = false;
 			
 			sExpression = null;
-			ScannerToken TokenMem=ScannerToken.NONE;
+			ScannerToken lastToken=ScannerToken.NONE;
 			//
 			m_sb.Length = 0;
 			int nTokens = 0;
@@ -1059,7 +1059,7 @@ namespace ElveRo.PG5.Build
 							m_sb.Append(m_sbGroupName.ToString());
 						// A space is inserted only between two adjacent identifiers. All other
 						// tokens are joined exactly as written in the source line.
-						if (TokenMem == ScannerToken.IDENT && m_token == ScannerToken.IDENT)
+						if (lastToken == ScannerToken.IDENT && m_token == ScannerToken.IDENT)
 							m_sb.Append(" ");
 					    m_sb.Append(m_scanner.sLine, m_scanner.StartIndex, m_scanner.NextIndex - m_scanner.StartIndex);
 					}
@@ -1067,7 +1067,7 @@ namespace ElveRo.PG5.Build
 
 				nTokens++;
 				//
-				TokenMem = m_token;
+				lastToken = m_token;
 				m_token = m_scanner.NextToken();
 			}
 			sExpression = m_sb.ToString();
@@ -1364,7 +1364,7 @@ namespace ElveRo.PG5.Build
 			// $ENDGROUP {<name>} {<comment>} {\n}
 			m_token = m_scanner.NextToken(); // move past directive
 			string sName = string.Empty;
-			bool bGroupMatch = false;
+			bool bGroupMismatch = false;
 			//
 			if (m_token == ScannerToken.IDENT)
 			{
@@ -1378,7 +1378,7 @@ namespace ElveRo.PG5.Build
 					int nLast = m_sbGroupName.ToString().LastIndexOf(sName);
 					if (nLast != m_sbGroupName.Length - sName.Length - 1)
 					{
-						bGroupMatch = true;
+						bGroupMismatch = true;
 					}
 				}
 				//
@@ -1417,8 +1417,8 @@ namespace ElveRo.PG5.Build
 			// enclosing group.
 			Item = grp;
 			Type = ItemType.ENDGROUP;
-			#region check bGroupMatch
-			if (bGroupMatch)
+			#region check bGroupMismatch
+			if (bGroupMismatch)
 			{
 				m_errorID = BuildError.WRONGENDGROUPNAME;
 				return false;
@@ -1654,14 +1654,14 @@ namespace ElveRo.PG5.Build
 			int nStart = m_scanner.StartIndex;
 			bool bInString = false;
 			bool bInBracket = false;
-			char cssmlast = '\0';
+			char cLast = '\0';
 			int i = 0;
 			for (i = nStart; i < m_scanner.sLine.Length; i++)
 			{
 				c = m_scanner.sLine[i];
 				// A newline ends the scan. A ';' directly after a TAB also ends it, even inside a
 				// quoted string.
-				if (c == '\n' || c == ';' && cssmlast == 9 /*'TAB'*/)
+				if (c == '\n' || c == ';' && cLast == '\t')
 					// Backed out of multi-line define
 					break;
 				if (bInString)
@@ -1699,7 +1699,7 @@ namespace ElveRo.PG5.Build
 						bInString = true;
 					}
 				}
-				cssmlast = c;
+				cLast = c;
 			}
 			m_sb.Length = 0;
 			m_sb.Append(m_scanner.sLine, nStart, i - nStart);
@@ -2023,14 +2023,14 @@ namespace ElveRo.PG5.Build
 			{
 				if (m_scanner.PeekChar(0) == ',') // it must be ","
 				{
-					int ii = 1;
-					char cc2 = '\0';
+					int i = 1;
+					char c = '\0';
 					do
 					{
-						cc2 = m_scanner.PeekChar(ii++);
-					} while (char.IsWhiteSpace(cc2));
+						c = m_scanner.PeekChar(i++);
+					} while (char.IsWhiteSpace(c));
 
-					if (cc2 == ';' || cc2 == '\0')
+					if (c == ';' || c == '\0')
 					{
 						bEndErr = true;
 						m_scanner.SkipLine(); // continue with next line
@@ -2563,7 +2563,7 @@ namespace ElveRo.PG5.Build
 			#endregion
 			dir.sParams = string.Empty;
 			#region get parameter string and optional comment
-			bool bIgnoreCahrs = false;
+			bool bIgnoreChars = false;
 			// These directives take free text. Their parameters are neither cut at ';' nor
 			// trimmed, so message text can contain ';'.
 			switch (dir.sDirective)
@@ -2574,7 +2574,7 @@ namespace ElveRo.PG5.Build
 				case "$WARNING":
 				case "$FATAL":
 				case "$ONERROR":
-					bIgnoreCahrs = true;
+					bIgnoreChars = true;
 					break;
 			}
 			char c = m_scanner.PeekChar(0);
@@ -2588,7 +2588,7 @@ namespace ElveRo.PG5.Build
 				c = m_scanner.PeekChar(0);
 				if (c == '\r' || c == '\n' || c == '\0')
 					break;
-				if (c == ';' && !bIgnoreCahrs)
+				if (c == ';' && !bIgnoreChars)
 				{
 					// The comment keeps its leading ';' and is trimmed on both sides.
 					dir.sComment = m_scanner.sLine.Substring(m_scanner.NextIndex).Trim();
@@ -2601,7 +2601,7 @@ namespace ElveRo.PG5.Build
 			{
 				m_sb.Clear();
 				m_sb.Append(m_scanner.sLine, nSrc, nEnd - nSrc);
-				if(!bIgnoreCahrs)
+				if(!bIgnoreChars)
 					SaiaLib.TrimRight(ref m_sb);
 				dir.sParams = m_sb.ToString();
 			}
@@ -2913,7 +2913,7 @@ namespace ElveRo.PG5.Build
 		/// This buffer is static, so all readers share it. FormatValue creates it on first use,
 		/// only for the units that need it.
 		/// </summary>
-		static StringBuilder m_sb1;
+		static StringBuilder m_sbFormat;
 		#endregion
 	};
 }
