@@ -448,7 +448,7 @@ namespace ElveRo.PG5.Build
 				case '/':
 					return ScannerToken.SPECIALOP;
 			}
-			if (c < ' ' || c == (char)127)
+			if (c < ' ' || c == 127)
 			{
 				m_errorID = BuildError.SYNTAX;
 				m_sErrorInfo = string.Format("<{0}>", (int)c);

@@ -806,8 +806,7 @@ namespace ElveRo.PG5.Build
 				case DataUnits.IEEE:
 					#region IEEE
 					// IEEE reads the 32 bits of the value as a float with the same bit pattern.
-					byte[] bytes = BitConverter.GetBytes(Value);
-					float fValue = BitConverter.ToSingle(bytes, 0);
+					float fValue = BitConverter.UInt32BitsToSingle(Value);
 					Sasm52.PcdIEEEFloatToA(fValue, m_sbFormat);
 					s = m_sbFormat.ToString();
 					#endregion
@@ -2447,7 +2446,6 @@ namespace ElveRo.PG5.Build
 			if (m_sbTags == null)
 				m_sbTags = new StringBuilder(MAXSYMBOLLEN);
 
-			string text = null;
 			bool bError = false;
 			while (true)
 			{
@@ -2455,7 +2453,6 @@ namespace ElveRo.PG5.Build
 				if (m_token == ScannerToken.IDENT)
 				{
 					bError = false;
-					m_scanner.GetTokenString(ref text);
 					// Tags are joined with TABs and counted. For example, TAGS = A,B gives "A\tB"
 					// with m_nTags 2.
 					if (m_sbTags.Length > 0)
